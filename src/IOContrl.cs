@@ -329,6 +329,9 @@ namespace xenSTAT
                         }
                         if (MyEvent != null)
                             MyEvent(new object(), new EventArgs());
+                        // The subscribers are dropped after the end notice, so a later run starts
+                        // with no leftover handlers.
+                        MyEvent = null;
                         
                         XClose();
 
@@ -474,8 +477,7 @@ namespace xenSTAT
                 isTestEnd = false;
                 
                 autoLink();
-                // Each call adds func2 again, so repeated runs invoke OnTestRunProcess more than
-                // once per frame. It throws if nothing has subscribed to OnTestRunProcess.
+                // func2 throws if nothing has subscribed to OnTestRunProcess.
                 MyEvent += func2;
                 
                 if (_isOpen)
@@ -606,6 +608,7 @@ namespace xenSTAT
                 // Results start from an empty list.
                 if (!_isOpen)
                     autoLink();
+                MyEvent += new EventHandler(func1);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xd7, 0x23, 0xB0 }, 0, 6);
@@ -684,6 +687,7 @@ namespace xenSTAT
                 rvNum = 0;
                 if (!_isOpen)
                 autoLink();
+                MyEvent += new EventHandler(func1);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xd8, 0x23, 0xB1 }, 0, 6);
@@ -763,6 +767,7 @@ namespace xenSTAT
                 rvNum = 0;
                 if (!_isOpen)
                     autoLink();
+                MyEvent += new EventHandler(func1);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xD9, 0x23, 0xB2 }, 0, 6);
@@ -843,6 +848,7 @@ namespace xenSTAT
 
                 if (!_isOpen)
                     autoLink();
+                MyEvent += new EventHandler(func1);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xda, 0x23, 0xB3 }, 0, 6);

@@ -29,15 +29,20 @@ static class Board
         Array.ConvertAll(potentials, e => new[] { e, e / rtial });
 
     /// <summary>
-    /// Points PNP_DEVICES at the stand-in and sends the technique's settings.
+    /// Points PNP_DEVICES at the stand-in and, when a technique is named, sends its settings.
     /// </summary>
     public static IOContrl Connect(string technique = null)
     {
         _ = Device; // started on first use
         Environment.SetEnvironmentVariable("PNP_DEVICES", "Arduino Uno (COM3)|Arduino LLC");
         var io = new IOContrl();
-        if (technique == null)
-            return io;
+        if (technique != null)
+            Send(io, technique);
+        return io;
+    }
+
+    public static void Send(IOContrl io, string technique)
+    {
         int[] s = Runs[technique].settings;
         Assert.True(technique switch
         {
@@ -46,12 +51,17 @@ static class Board
             "IT" => io.setITParameters(s[0], s[1], s[2], s[3]),
             _ => io.setDPVParameters(s[0], s[1], s[2], s[3], s[4], s[5], s[6], s[7]),
         });
-        return io;
     }
 
     /// <summary>
+    /// Calls io's method of that name with the arguments given.
+    /// </summary>
+    public static void Call(IOContrl io, string method, params object[] arguments) =>
+        typeof(IOContrl).GetMethod(method, Array.ConvertAll(arguments, a => a.GetType())).Invoke(io, arguments);
+
+    /// <summary>
     /// Runs the technique with a handler, waits for the end notice and returns each call's
-    /// pair and isTestEnd.
+    /// pair and isTestEnd; the list goes on growing if the handler is called again.
     /// </summary>
     public static List<(double[] pair, bool end)> RunWithHandler(IOContrl io, string technique)
     {
@@ -63,13 +73,7 @@ static class Board
             if (io.isTestEnd)
                 done.Set();
         };
-        switch (technique)
-        {
-            case "CV": io.RunCV(handler); break;
-            case "SWV": io.RunSWV(handler); break;
-            case "IT": io.RunIT(handler); break;
-            default: io.RunDPV(handler); break;
-        }
+        Call(io, "Run" + technique, handler);
         Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
         return calls;
     }
