@@ -531,10 +531,6 @@ namespace xenSTAT
             return false;
         }
 
-        /// <summary>
-        /// The port opened by autoLink has a DataReceived handler, and that handler can also read
-        /// the port while this loop polls.
-        /// </summary>
         public void RunCVAll()
         {
             try
@@ -543,7 +539,7 @@ namespace xenSTAT
 
 
 
-                autoLink();
+                autoLink2();
 
                 if (_isOpen)
                 {
@@ -649,7 +645,7 @@ namespace xenSTAT
 
 
 
-                autoLink();
+                autoLink2();
 
                 if (_isOpen)
                 {
@@ -728,7 +724,7 @@ namespace xenSTAT
 
 
 
-                autoLink();
+                autoLink2();
 
                 if (_isOpen)
                 {
@@ -808,7 +804,7 @@ namespace xenSTAT
 
 
 
-                autoLink();
+                autoLink2();
 
                 if (_isOpen)
                 {

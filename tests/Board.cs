@@ -60,21 +60,22 @@ static class Board
         typeof(IOContrl).GetMethod(method, Array.ConvertAll(arguments, a => a.GetType())).Invoke(io, arguments);
 
     /// <summary>
-    /// Runs the technique with a handler, waits for the end notice and returns each call's
-    /// pair and isTestEnd; the list goes on growing if the handler is called again.
+    /// Waits for the end of io's run: the end notice closes the port. A run started before
+    /// that would have its port closed by the last one.
+    /// </summary>
+    public static void WaitForEnd(IOContrl io) =>
+        Assert.True(SpinWait.SpinUntil(() => !io._isOpen, TimeSpan.FromSeconds(10)));
+
+    /// <summary>
+    /// Runs the technique with a handler until its end and returns each call's pair and
+    /// isTestEnd; the list goes on growing if the handler is called again.
     /// </summary>
     public static List<(double[] pair, bool end)> RunWithHandler(IOContrl io, string technique)
     {
         var calls = new List<(double[], bool)>();
-        var done = new ManualResetEventSlim();
-        EventHandler handler = (sender, e) =>
-        {
-            calls.Add(((double[])io.returnValue.Clone(), io.isTestEnd));
-            if (io.isTestEnd)
-                done.Set();
-        };
-        Call(io, "Run" + technique, handler);
-        Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+        Call(io, "Run" + technique, (EventHandler)((sender, e) =>
+            calls.Add(((double[])io.returnValue.Clone(), io.isTestEnd))));
+        WaitForEnd(io);
         return calls;
     }
 }

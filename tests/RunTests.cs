@@ -19,8 +19,7 @@ public class RunTests
             Board.Call(io, run);
             bool newPoints = false;
             // The run's end closes the port.
-            var deadline = DateTime.Now.AddSeconds(10);
-            while (io._isOpen && DateTime.Now < deadline)
+            for (int wait = 0; io._isOpen && wait < 500; wait++)
             {
                 newPoints |= io.GetReturnValue();
                 Thread.Sleep(20);
@@ -38,20 +37,12 @@ public class RunTests
     {
         var io = Board.Connect("CV");
         int calls = 0;
-        var done = new ManualResetEventSlim();
-        io.OnTestRunProcess += () =>
-        {
-            calls++;
-            if (io.isTestEnd)
-                done.Set();
-        };
+        io.OnTestRunProcess += () => calls++;
         for (int i = 0; i < 2; i++)
         {
             calls = 0;
-            done.Reset();
             io.RunCV2();
-            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
-            Thread.Sleep(100);
+            Board.WaitForEnd(io);
             Assert.Equal(Board.Runs["CV"].sweep.Length + 1, calls);
         }
     }
@@ -68,5 +59,21 @@ public class RunTests
 
         Assert.Equal(firstCalls, first.Count);
         Assert.Equal(Board.Runs["SWV"].sweep.Length + 1, second.Count);
+    }
+
+    [Theory]
+    [InlineData("CV")]
+    [InlineData("SWV")]
+    [InlineData("IT")]
+    [InlineData("DPV")]
+    public void RunAllReturnsEveryPoint(string technique)
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            // relList1 is kept across *All runs, so each run gets its own IOContrl.
+            var io = Board.Connect(technique);
+            Board.Call(io, "Run" + technique + "All");
+            Assert.Equal(Board.Runs[technique].sweep, io.getReturnList());
+        }
     }
 }
