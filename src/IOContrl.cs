@@ -75,11 +75,12 @@ namespace xenSTAT
             return _isOpen;
         }
         /// <summary>
-        /// Each call creates a new SerialPort object, and the old object is not closed. Only a port
-        /// that opens without an exception is kept.
+        /// Each call closes the port in use and creates a new SerialPort object. Only a port that
+        /// opens without an exception is kept.
         /// </summary>
         private bool Xopen(string com)
         {
+            XClose();
             _serialPort = new SerialPort();
             _serialPort.PortName = com;
             _serialPort.BaudRate = 9600;
@@ -109,6 +110,7 @@ namespace xenSTAT
         }
         private bool Xopen2(string com)
         {
+            XClose();
             _serialPort = new SerialPort();
             _serialPort.PortName = com;
             _serialPort.BaudRate = 9600;
@@ -243,7 +245,8 @@ namespace xenSTAT
                 else
                 {
                     // A lone 6-byte status frame with no data before it ends the test at once.
-                    // Whatever its status byte, the port is closed and the buffer is cleared.
+                    // Whatever its status byte, the port and buffer are reset and the handlers get
+                    // the end notice, as after data frames below.
                     if (n == 6 && buf[2] == 0x04)
                     {
                         if (buf[2] != 0x04)
@@ -266,9 +269,13 @@ namespace xenSTAT
                         {
                             isTestEnd = true;
                         }
+                        EventHandler handlers = MyEvent;
+                        MyEvent = null;
 
                         XClose();
                         _receriveList.Clear();
+                        if (handlers != null)
+                            handlers(new object(), new EventArgs());
                         return;
                     }
                 }
@@ -306,8 +313,8 @@ namespace xenSTAT
                         }
                     }
                     // After the data frames, a 6-byte frame whose third byte is 0x04 is a status
-                    // reply. 'S', 'T', 'U' or 'W' in byte 5 marks the end of the test. The
-                    // handlers are raised once more, and the port and buffer are then reset.
+                    // reply. 'S', 'T', 'U' or 'W' in byte 5 marks the end of the test. The port and
+                    // buffer are reset, and the handlers are then raised once more.
                     if (_receriveList.ToArray().Length == 6 && _receriveList.ToArray()[2] == 0x04)
                     {
                         buf = _receriveList.ToArray();
@@ -327,15 +334,17 @@ namespace xenSTAT
                         {
                             isTestEnd = true;
                         }
-                        if (MyEvent != null)
-                            MyEvent(new object(), new EventArgs());
-                        // The subscribers are dropped after the end notice, so a later run starts
-                        // with no leftover handlers.
+                        // The subscribers are dropped and the port is closed before the end notice,
+                        // so a later run, even one started from the notice, keeps its own handler
+                        // and port.
+                        EventHandler handlers = MyEvent;
                         MyEvent = null;
                         
                         XClose();
 
                         _receriveList.Clear();
+                        if (handlers != null)
+                            handlers(new object(), new EventArgs());
                     }
                 }
             }
@@ -565,6 +574,7 @@ namespace xenSTAT
             }
             catch (Exception ex)
             {
+                XClose();
                 _serialPort = new SerialPort();
                 SystemSounds.Beep.Play();
             }
@@ -669,6 +679,7 @@ namespace xenSTAT
             }
             catch (Exception ex)
             {
+                XClose();
                 _serialPort = new SerialPort();
                 SystemSounds.Beep.Play();
             }
@@ -748,6 +759,7 @@ namespace xenSTAT
             }
             catch (Exception ex)
             {
+                XClose();
                 _serialPort = new SerialPort();
                 SystemSounds.Beep.Play();
             }
@@ -828,6 +840,7 @@ namespace xenSTAT
             }
             catch (Exception ex)
             {
+                XClose();
                 _serialPort = new SerialPort();
                 SystemSounds.Beep.Play();
             }
@@ -879,9 +892,8 @@ namespace xenSTAT
                             if (hardInfo.Properties["Name"].Value.ToString().Contains("(COM"))
                             {
                                 string str_PortName = hardInfo.Properties["Name"].Value.ToString();
-                                // The Manufacturer value is read but not used. ToString throws if
-                                // a matching device has no Manufacturer value.
-                                string str_PortMade = hardInfo.Properties["Manufacturer"].Value.ToString();
+                                // The Manufacturer value is read but not used.
+                                string str_PortMade = hardInfo.Properties["Manufacturer"].Value?.ToString();
 
                                 if (str_PortName.Contains("Arduino"))
                                 {
@@ -924,7 +936,7 @@ namespace xenSTAT
                             if (hardInfo.Properties["Name"].Value.ToString().Contains("(COM"))
                             {
                                 string str_PortName = hardInfo.Properties["Name"].Value.ToString();
-                                string str_PortMade = hardInfo.Properties["Manufacturer"].Value.ToString();
+                                string str_PortMade = hardInfo.Properties["Manufacturer"].Value?.ToString();
 
                                 if (str_PortName.Contains("Arduino"))
                                 {
@@ -966,7 +978,7 @@ namespace xenSTAT
                         if (hardInfo.Properties["Name"].Value.ToString().Contains("(COM"))
                         {
                             string str_PortName = hardInfo.Properties["Name"].Value.ToString();
-                            string str_PortMade = hardInfo.Properties["Manufacturer"].Value.ToString();
+                            string str_PortMade = hardInfo.Properties["Manufacturer"].Value?.ToString();
 
                             if (str_PortName.Contains("Arduino"))
                             {
@@ -1004,7 +1016,7 @@ namespace xenSTAT
                         if (hardInfo.Properties["Name"].Value.ToString().Contains("(COM"))
                         {
                             string str_PortName = hardInfo.Properties["Name"].Value.ToString();
-                            string str_PortMade = hardInfo.Properties["Manufacturer"].Value.ToString();
+                            string str_PortMade = hardInfo.Properties["Manufacturer"].Value?.ToString();
 
                             if (str_PortName.Contains("Arduino"))
                             {

@@ -60,22 +60,20 @@ static class Board
         typeof(IOContrl).GetMethod(method, Array.ConvertAll(arguments, a => a.GetType())).Invoke(io, arguments);
 
     /// <summary>
-    /// Waits for the end of io's run: the end notice closes the port. A run started before
-    /// that would have its port closed by the last one.
-    /// </summary>
-    public static void WaitForEnd(IOContrl io) =>
-        Assert.True(SpinWait.SpinUntil(() => !io._isOpen, TimeSpan.FromSeconds(10)));
-
-    /// <summary>
-    /// Runs the technique with a handler until its end and returns each call's pair and
+    /// Runs the technique with a handler until its end notice and returns each call's pair and
     /// isTestEnd; the list goes on growing if the handler is called again.
     /// </summary>
     public static List<(double[] pair, bool end)> RunWithHandler(IOContrl io, string technique)
     {
         var calls = new List<(double[], bool)>();
+        var ended = new ManualResetEventSlim();
         Call(io, "Run" + technique, (EventHandler)((sender, e) =>
-            calls.Add(((double[])io.returnValue.Clone(), io.isTestEnd))));
-        WaitForEnd(io);
+        {
+            calls.Add(((double[])io.returnValue.Clone(), io.isTestEnd));
+            if (io.isTestEnd)
+                ended.Set();
+        }));
+        Assert.True(ended.Wait(TimeSpan.FromSeconds(10)));
         return calls;
     }
 }

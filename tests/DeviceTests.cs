@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using Potentiostat;
 using xenSTAT;
 using Xunit;
 
@@ -12,6 +14,21 @@ public class DeviceTests
 
         Environment.SetEnvironmentVariable("PNP_DEVICES", null);
         Assert.False(new IOContrl().isOpen);
+    }
+
+    [Fact]
+    public void ProbeDuringARunClosesTheRunsPort()
+    {
+        // A device of its own: the rest of the interrupted run stays on its port.
+        new Device("COM5");
+        Environment.SetEnvironmentVariable("PNP_DEVICES", "Arduino Uno (COM5)|Arduino LLC");
+        var io = new IOContrl();
+        Assert.True(io.setITParameters(-70, 1, 250, 10));
+        io.RunIT((sender, e) => { });
+
+        Assert.True(io.isOpen);
+        string pts = new FileInfo("COM5").LinkTarget;
+        Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFiles(), fd => fd.LinkTarget == pts);
     }
 
     [Theory]
@@ -57,5 +74,18 @@ public class DeviceTests
         Assert.Equal(Board.Runs[technique].sweep, calls.SkipLast(1).Select(call => call.pair));
         Assert.All(calls.SkipLast(1), call => Assert.False(call.end));
         Assert.True(calls[^1].end);
+    }
+
+    [Fact]
+    public void RunWithoutPointsCallsTheHandlerOnceAtTheEnd()
+    {
+        var io = Board.Connect();
+        // A runtime of 0 s gives no points: the end frame comes alone.
+        Assert.True(io.setITParameters(-70, 0, 250, 10));
+        var calls = Board.RunWithHandler(io, "IT");
+        Assert.True(Assert.Single(calls).end);
+
+        Board.RunWithHandler(io, "IT");
+        Assert.Single(calls);
     }
 }

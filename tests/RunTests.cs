@@ -37,12 +37,18 @@ public class RunTests
     {
         var io = Board.Connect("CV");
         int calls = 0;
-        io.OnTestRunProcess += () => calls++;
+        var ended = new AutoResetEvent(false);
+        io.OnTestRunProcess += () =>
+        {
+            calls++;
+            if (io.isTestEnd)
+                ended.Set();
+        };
         for (int i = 0; i < 2; i++)
         {
             calls = 0;
             io.RunCV2();
-            Board.WaitForEnd(io);
+            Assert.True(ended.WaitOne(TimeSpan.FromSeconds(10)));
             Assert.Equal(Board.Runs["CV"].sweep.Length + 1, calls);
         }
     }
@@ -59,6 +65,26 @@ public class RunTests
 
         Assert.Equal(firstCalls, first.Count);
         Assert.Equal(Board.Runs["SWV"].sweep.Length + 1, second.Count);
+    }
+
+    [Fact]
+    public void RunStartedFromTheEndNoticeGetsEveryPoint()
+    {
+        var io = Board.Connect("CV");
+        int secondCalls = 0;
+        var ended = new ManualResetEventSlim();
+        io.RunCV((sender, e) =>
+        {
+            if (io.isTestEnd)
+                io.RunCV((sender2, e2) =>
+                {
+                    secondCalls++;
+                    if (io.isTestEnd)
+                        ended.Set();
+                });
+        });
+        Assert.True(ended.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(Board.Runs["CV"].sweep.Length + 1, secondCalls);
     }
 
     [Theory]
