@@ -11,8 +11,8 @@ namespace xenSTAT
     {
         SerialPort _serialPort = new SerialPort();
         StringBuilder sb = new StringBuilder();
-        List<byte> _receriveList = new List<byte>();
-        double[] relList = new double[2];
+        List<byte> _receiveList = new List<byte>();
+        double[] relValue = new double[2];
         public List<double[]> relList1 = new List<double[]>();
         public delegate void rfhander();
         public event rfhander OnTestRunProcess;
@@ -35,17 +35,17 @@ namespace xenSTAT
         {
             get
             {
-                autoLink2();
-                bool OpenService = _isOpen;
+                autoLinkWithoutHandler();
+                bool opened = _isOpen;
                 XClose();
-                return OpenService;
+                return opened;
             }
         }
         public double[] returnValue
         {
             get
             {
-                return relList;
+                return relValue;
             }
         }
         public double[][] getReturnList()
@@ -108,7 +108,7 @@ namespace xenSTAT
             }
             return _isOpen;
         }
-        private bool Xopen2(string com)
+        private bool XopenWithoutHandler(string com)
         {
             XClose();
             _serialPort = new SerialPort();
@@ -150,7 +150,7 @@ namespace xenSTAT
             // the parser.
             Thread.Sleep(100);
 
-            ReceiveDate();
+            ReceiveData();
         }
 
         private double[] dataprocess(byte[] data_bytes)
@@ -221,9 +221,9 @@ namespace xenSTAT
         }
 
         private static object locker = new object();
-        private void ReceiveDate()
+        private void ReceiveData()
         {
-            // The event thread shares the receive buffer and relList with func1 and
+            // The event thread shares the receive buffer and relValue with storeValue and
             // GetReturnValue, so all of them lock on the same static object.
             lock (locker)
             {
@@ -234,9 +234,9 @@ namespace xenSTAT
                 isTestEnd = false;
                 _serialPort.Read(buf, 0, n);
 
-                _receriveList.AddRange(buf);
-                n = _receriveList.ToArray().Length;
-                buf = _receriveList.ToArray();
+                _receiveList.AddRange(buf);
+                n = _receiveList.ToArray().Length;
+                buf = _receiveList.ToArray();
                 sb.Clear();
                 if (n < 6)
                 {
@@ -273,7 +273,7 @@ namespace xenSTAT
                         MyEvent = null;
 
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         if (handlers != null)
                             handlers(new object(), new EventArgs());
                         return;
@@ -294,13 +294,13 @@ namespace xenSTAT
                         byte[] buf2 = new byte[14];
                         for (int i = 0; i < 14; i++)
                         {
-                            buf2[i] = _receriveList[i];
+                            buf2[i] = _receiveList[i];
                         }
-                        _receriveList.RemoveRange(0, 14);
+                        _receiveList.RemoveRange(0, 14);
 
-                        // dataprocess returns null for a bad frame, so relList can become null
+                        // dataprocess returns null for a bad frame, so relValue can become null
                         // here. Handlers that read returnValue will then see null.
-                        relList = dataprocess(buf2);
+                        relValue = dataprocess(buf2);
                         n = n - 14;
                         try
                         {
@@ -315,9 +315,9 @@ namespace xenSTAT
                     // After the data frames, a 6-byte frame whose third byte is 0x04 is a status
                     // reply. 'S', 'T', 'U' or 'W' in byte 5 marks the end of the test. The port and
                     // buffer are reset, and the handlers are then raised once more.
-                    if (_receriveList.ToArray().Length == 6 && _receriveList.ToArray()[2] == 0x04)
+                    if (_receiveList.ToArray().Length == 6 && _receiveList.ToArray()[2] == 0x04)
                     {
-                        buf = _receriveList.ToArray();
+                        buf = _receiveList.ToArray();
                         if (buf[5] == 'S')
                         {
                             isTestEnd = true;
@@ -342,7 +342,7 @@ namespace xenSTAT
                         
                         XClose();
 
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         if (handlers != null)
                             handlers(new object(), new EventArgs());
                     }
@@ -351,7 +351,7 @@ namespace xenSTAT
             
 
         }
-        private void ReceiveDate1()
+        private void ReceiveDataToList()
         {
 
             int n = _serialPort.BytesToRead;
@@ -359,9 +359,9 @@ namespace xenSTAT
             isTestEnd = false;
             _serialPort.Read(buf, 0, n);
 
-            _receriveList.AddRange(buf);
-            n = _receriveList.ToArray().Length;
-            buf = _receriveList.ToArray();
+            _receiveList.AddRange(buf);
+            n = _receiveList.ToArray().Length;
+            buf = _receiveList.ToArray();
             sb.Clear();
             if (n < 6)
             {
@@ -392,9 +392,9 @@ namespace xenSTAT
                         isTestEnd = true;
                     }
 
-                    // Unlike ReceiveDate, the port is not closed here. The polling loop in the
+                    // Unlike ReceiveData, the port is not closed here. The polling loop in the
                     // *All methods closes it after it sees isTestEnd.
-                    _receriveList.Clear();
+                    _receiveList.Clear();
                 }
             }
 
@@ -409,19 +409,19 @@ namespace xenSTAT
                     byte[] buf2 = new byte[14];
                     for (int i = 0; i < 14; i++)
                     {
-                        buf2[i] = _receriveList[i];
+                        buf2[i] = _receiveList[i];
                     }
-                    _receriveList.RemoveRange(0, 14);
+                    _receiveList.RemoveRange(0, 14);
 
-                    relList = dataprocess(buf2);
+                    relValue = dataprocess(buf2);
                     n = n - 14;
                     // Only relList1 is filled here; no handler is called per frame. A frame that
-                    // fails to decode leaves relList null, and the copy then throws.
-                    relList1.Add(new double[] { relList[0], relList[1] });
+                    // fails to decode leaves relValue null, and the copy then throws.
+                    relList1.Add(new double[] { relValue[0], relValue[1] });
                 }
-                if (_receriveList.ToArray().Length == 6 && _receriveList.ToArray()[2] == 0x04)
+                if (_receiveList.ToArray().Length == 6 && _receiveList.ToArray()[2] == 0x04)
                 {
-                    buf = _receriveList.ToArray();
+                    buf = _receiveList.ToArray();
                     if (buf[5] == 'S')
                     {
                         isTestEnd = true;
@@ -445,7 +445,7 @@ namespace xenSTAT
                     // no leftover handlers.
                     MyEvent = null;
 
-                    _receriveList.Clear();
+                    _receiveList.Clear();
                 }
             }
 
@@ -486,8 +486,8 @@ namespace xenSTAT
                 isTestEnd = false;
                 
                 autoLink();
-                // func2 throws if nothing has subscribed to OnTestRunProcess.
-                MyEvent += func2;
+                // raiseTestRunProcess throws if nothing has subscribed to OnTestRunProcess.
+                MyEvent += raiseTestRunProcess;
                 
                 if (_isOpen)
                 {
@@ -500,19 +500,19 @@ namespace xenSTAT
                 SystemSounds.Beep.Play();
             }
         }
-        private void func1(object obj , EventArgs e)
+        private void storeValue(object obj , EventArgs e)
         {
             lock(locker)
             {
                 // Frames that arrive after the end status frame are not stored.
                 if (isTestEnd)
                     return;
-                relList1.Add(new double[] { relList[0], relList[1] });
+                relList1.Add(new double[] { relValue[0], relValue[1] });
             }
             
         }
 
-        private void func2(object obj, EventArgs e)
+        private void raiseTestRunProcess(object obj, EventArgs e)
         {
             lock (locker)
             {
@@ -533,7 +533,7 @@ namespace xenSTAT
                 if ((rvNum < relList1.ToArray().Length))
                 {
                     rvNum = relList1.ToArray().Length;
-                    relList = relList1.ToArray()[relList1.ToArray().Length - 1];
+                    relValue = relList1.ToArray()[relList1.ToArray().Length - 1];
                     return true;
                 }
             }
@@ -548,7 +548,7 @@ namespace xenSTAT
 
 
 
-                autoLink2();
+                autoLinkWithoutHandler();
 
                 if (_isOpen)
                 {
@@ -559,7 +559,7 @@ namespace xenSTAT
                 while (true)
                 {
                     Thread.Sleep(10);
-                    ReceiveDate1();
+                    ReceiveDataToList();
                     
                     if (isTestEnd)
                     {
@@ -588,7 +588,7 @@ namespace xenSTAT
                 rvNum = 0;
 
                 autoLink();
-                MyEvent += new EventHandler(func1);
+                MyEvent += new EventHandler(storeValue);
 
                 if (_isOpen)
                 {
@@ -614,7 +614,7 @@ namespace xenSTAT
                 // Results start from an empty list.
                 if (!_isOpen)
                     autoLink();
-                MyEvent += new EventHandler(func1);
+                MyEvent += new EventHandler(storeValue);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xd7, 0x23, 0xB0 }, 0, 6);
@@ -655,7 +655,7 @@ namespace xenSTAT
 
 
 
-                autoLink2();
+                autoLinkWithoutHandler();
 
                 if (_isOpen)
                 {
@@ -664,7 +664,7 @@ namespace xenSTAT
                 while (true)
                 {
                     Thread.Sleep(10);
-                    ReceiveDate1();
+                    ReceiveDataToList();
 
                     if (isTestEnd)
                     {
@@ -694,7 +694,7 @@ namespace xenSTAT
                 rvNum = 0;
                 if (!_isOpen)
                 autoLink();
-                MyEvent += new EventHandler(func1);
+                MyEvent += new EventHandler(storeValue);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xd8, 0x23, 0xB1 }, 0, 6);
@@ -735,7 +735,7 @@ namespace xenSTAT
 
 
 
-                autoLink2();
+                autoLinkWithoutHandler();
 
                 if (_isOpen)
                 {
@@ -744,7 +744,7 @@ namespace xenSTAT
                 while (true)
                 {
                     Thread.Sleep(10);
-                    ReceiveDate1();
+                    ReceiveDataToList();
 
                     if (isTestEnd)
                     {
@@ -775,7 +775,7 @@ namespace xenSTAT
                 rvNum = 0;
                 if (!_isOpen)
                     autoLink();
-                MyEvent += new EventHandler(func1);
+                MyEvent += new EventHandler(storeValue);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xD9, 0x23, 0xB2 }, 0, 6);
@@ -816,7 +816,7 @@ namespace xenSTAT
 
 
 
-                autoLink2();
+                autoLinkWithoutHandler();
 
                 if (_isOpen)
                 {
@@ -825,7 +825,7 @@ namespace xenSTAT
                 while (true)
                 {
                     Thread.Sleep(10);
-                    ReceiveDate1();
+                    ReceiveDataToList();
 
                     if (isTestEnd)
                     {
@@ -857,7 +857,7 @@ namespace xenSTAT
 
                 if (!_isOpen)
                     autoLink();
-                MyEvent += new EventHandler(func1);
+                MyEvent += new EventHandler(storeValue);
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xda, 0x23, 0xB3 }, 0, 6);
@@ -1003,7 +1003,7 @@ namespace xenSTAT
         /// Opens the port without the DataReceived handler, so parameter replies can be read
         /// directly right after writing.
         /// </summary>
-        private bool autoLink2()
+        private bool autoLinkWithoutHandler()
         {
             //遍历本机计算机
             using (var searcher = new ManagementObjectSearcher("select * from Win32_PnPEntity"))
@@ -1026,7 +1026,7 @@ namespace xenSTAT
                                 string str_description = str_PortName.Substring(0, temp_index);//端口功能
                                 string str_portNum = str_PortName.Substring(temp_index + 1, str_PortName.Length - temp_index - 2);//端口具体名称
 
-                                return Xopen2(str_portNum);
+                                return XopenWithoutHandler(str_portNum);
                             }
 
                         }
@@ -1087,7 +1087,7 @@ namespace xenSTAT
         /// </summary>
         public bool setCVParameters(int initE, int highR, int lowE, int scanR, int segments, int step, int Rtial)
         {
-            autoLink2();
+            autoLinkWithoutHandler();
             if (_isOpen)
             {
                 var temp = new int[] { initE, highR, lowE, scanR, segments, step };
@@ -1100,7 +1100,7 @@ namespace xenSTAT
             else
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             // The device reply must arrive within this pause. Only the bytes already waiting are
@@ -1112,7 +1112,7 @@ namespace xenSTAT
             if (  n < 6)
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             {
@@ -1123,25 +1123,25 @@ namespace xenSTAT
                     if (buf[2] != 0x04)
                     {
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return false;
                     }
                     //p --ok
                     if (buf[5] =='P')
                     {
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return true;
                     }
                 }
             }
             XClose();
-            _receriveList.Clear();
+            _receiveList.Clear();
             return false;
         }
         public bool setSWVParameters(int initE, int finalE, int incrE, int ampltd, int freq, int sampleW, int Rtial)
         {
-            autoLink2();
+            autoLinkWithoutHandler();
             if (_isOpen)
             {
                 var temp = new int[] { initE, finalE, incrE, ampltd, freq, sampleW };
@@ -1152,7 +1152,7 @@ namespace xenSTAT
             else
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             Thread.Sleep(100);
@@ -1162,7 +1162,7 @@ namespace xenSTAT
             if (n < 6)
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             {
@@ -1171,25 +1171,25 @@ namespace xenSTAT
                     if (buf[2] != 0x04)
                     {
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return false;
                     }
                     if (buf[5] == 'Q')
                     {
                         XClose();
 
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return true;
                     }
                 }
             }
             XClose();
-            _receriveList.Clear();
+            _receiveList.Clear();
             return false;
         }
         public bool setITParameters(int initE, int runtime, int sampleP, int Rtial)
         {
-            autoLink2();
+            autoLinkWithoutHandler();
             if (_isOpen)
             {
                 // IT settings fit into one frame, so Rtial rides in the fourth slot and the ack
@@ -1201,7 +1201,7 @@ namespace xenSTAT
             else
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             Thread.Sleep(100);
@@ -1211,7 +1211,7 @@ namespace xenSTAT
             if (n < 6)
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             {
@@ -1220,25 +1220,25 @@ namespace xenSTAT
                     if (buf[2] != 0x04)
                     {
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return false;
                     }
                     if (buf[5] == 'R')
                     {
                         XClose();
 
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return true;
                     }
                 }
             }
             XClose();
-            _receriveList.Clear();
+            _receiveList.Clear();
             return false;
         }
         public bool setDPVParameters(int initE, int finalE, int incrE, int ampltd, int pulseW, int pulseP, int sampleW,int Rtial)
         {
-            autoLink2();
+            autoLinkWithoutHandler();
             if (_isOpen)
             {
                 var temp = new int[] { initE, finalE, incrE, ampltd, pulseW, pulseP };
@@ -1251,7 +1251,7 @@ namespace xenSTAT
             else
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
 
@@ -1262,7 +1262,7 @@ namespace xenSTAT
             if (n < 6)
             {
                 XClose();
-                _receriveList.Clear();
+                _receiveList.Clear();
                 return false;
             }
             {
@@ -1271,19 +1271,19 @@ namespace xenSTAT
                     if (buf[2] != 0x04)
                     {
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return false;
                     }
                     if (buf[5] == 'V')
                     {
                         XClose();
-                        _receriveList.Clear();
+                        _receiveList.Clear();
                         return true;
                     }
                 }
             }
             XClose();
-            _receriveList.Clear();
+            _receiveList.Clear();
             return false;
         }
 
