@@ -186,32 +186,28 @@ namespace xenSTAT
                                 // ten taken from byte 6. Example: bytes 8-9 = 0x01 0x2C (300)
                                 // gives 30.0; bytes 10-11 = 0x04 0xD2 (1234) with byte 6 = 3 gives
                                 // 1.234.
-                                var dea = new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
-                                return dea;
+                                return new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
                             }
                         case 0x41:
                             {
                                 //当前恒电位仪电位(不含) 当前恒电位仪电流(不含)参比电压 辅助电压 辅助电流
                                 vol = (data_bytes[8] * 256 + data_bytes[9]) * ((data_bytes[7] & 0x01) == 0x01 ? -1 : 1);
                                 cur = (data_bytes[10] * 256 + data_bytes[11]) * ((data_bytes[7] & 0x02) == 0x02 ? -1 : 1);
-                                var dea = new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
-                                return dea;
+                                return new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
                             }
                         case 0x42:
                             {
                                 //当前恒电位仪电位(不含) 当前恒电位仪电流(不含)参比电压 辅助电压 辅助电流
                                 vol = (data_bytes[8] * 256 + data_bytes[9]) * ((data_bytes[7] & 0x01) == 0x01 ? -1 : 1);
                                 cur = (data_bytes[10] * 256 + data_bytes[11]) * ((data_bytes[7] & 0x02) == 0x02 ? -1 : 1);
-                                var dea = new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
-                                return dea;
+                                return new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
                             }
                         case 0x43:
                             {
                                 //当前恒电位仪电位(不含) 当前恒电位仪电流(不含)参比电压 辅助电压 辅助电流
                                 vol = (data_bytes[8] * 256 + data_bytes[9]) * ((data_bytes[7] & 0x01) == 0x01 ? -1 : 1);
                                 cur = (data_bytes[10] * 256 + data_bytes[11]) * ((data_bytes[7] & 0x02) == 0x02 ? -1 : 1);
-                                var dea = new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
-                                return dea;
+                                return new double[2] { vol / 10, cur / Math.Pow(10, data_bytes[6]) };
                             }
 
                     }
@@ -235,7 +231,7 @@ namespace xenSTAT
                 _serialPort.Read(buf, 0, n);
 
                 _receiveList.AddRange(buf);
-                n = _receiveList.ToArray().Length;
+                n = _receiveList.Count;
                 buf = _receiveList.ToArray();
                 sb.Clear();
                 if (n < 6)
@@ -315,7 +311,7 @@ namespace xenSTAT
                     // After the data frames, a 6-byte frame whose third byte is 0x04 is a status
                     // reply. 'S', 'T', 'U' or 'W' in byte 5 marks the end of the test. The port and
                     // buffer are reset, and the handlers are then raised once more.
-                    if (_receiveList.ToArray().Length == 6 && _receiveList.ToArray()[2] == 0x04)
+                    if (_receiveList.Count == 6 && _receiveList[2] == 0x04)
                     {
                         buf = _receiveList.ToArray();
                         if (buf[5] == 'S')
@@ -360,7 +356,7 @@ namespace xenSTAT
             _serialPort.Read(buf, 0, n);
 
             _receiveList.AddRange(buf);
-            n = _receiveList.ToArray().Length;
+            n = _receiveList.Count;
             buf = _receiveList.ToArray();
             sb.Clear();
             if (n < 6)
@@ -419,7 +415,7 @@ namespace xenSTAT
                     // fails to decode leaves relValue null, and the copy then throws.
                     relList1.Add(new double[] { relValue[0], relValue[1] });
                 }
-                if (_receiveList.ToArray().Length == 6 && _receiveList.ToArray()[2] == 0x04)
+                if (_receiveList.Count == 6 && _receiveList[2] == 0x04)
                 {
                     buf = _receiveList.ToArray();
                     if (buf[5] == 'S')
@@ -530,10 +526,10 @@ namespace xenSTAT
             {
                 // Returns true only when new results have arrived since the last call, and exposes
                 // the newest pair through returnValue.
-                if ((rvNum < relList1.ToArray().Length))
+                if (rvNum < relList1.Count)
                 {
-                    rvNum = relList1.ToArray().Length;
-                    relValue = relList1.ToArray()[relList1.ToArray().Length - 1];
+                    rvNum = relList1.Count;
+                    relValue = relList1[relList1.Count - 1];
                     return true;
                 }
             }
@@ -588,7 +584,7 @@ namespace xenSTAT
                 rvNum = 0;
 
                 autoLink();
-                MyEvent += new EventHandler(storeValue);
+                MyEvent += storeValue;
 
                 if (_isOpen)
                 {
@@ -614,7 +610,7 @@ namespace xenSTAT
                 // Results start from an empty list.
                 if (!_isOpen)
                     autoLink();
-                MyEvent += new EventHandler(storeValue);
+                MyEvent += storeValue;
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xd7, 0x23, 0xB0 }, 0, 6);
@@ -694,7 +690,7 @@ namespace xenSTAT
                 rvNum = 0;
                 if (!_isOpen)
                 autoLink();
-                MyEvent += new EventHandler(storeValue);
+                MyEvent += storeValue;
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xd8, 0x23, 0xB1 }, 0, 6);
@@ -775,7 +771,7 @@ namespace xenSTAT
                 rvNum = 0;
                 if (!_isOpen)
                     autoLink();
-                MyEvent += new EventHandler(storeValue);
+                MyEvent += storeValue;
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xD9, 0x23, 0xB2 }, 0, 6);
@@ -857,7 +853,7 @@ namespace xenSTAT
 
                 if (!_isOpen)
                     autoLink();
-                MyEvent += new EventHandler(storeValue);
+                MyEvent += storeValue;
                 if (_isOpen)
                 {
                     _serialPort.Write(new byte[] { 0xFF, 0xFE, 0x04, 0xda, 0x23, 0xB3 }, 0, 6);
